@@ -1,6 +1,5 @@
 using System;
 using Sandbox.Engine.Multiplayer;
-using VRage.Game.ModAPI;
 
 namespace ServerSync.Patches
 {

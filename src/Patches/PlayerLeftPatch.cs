@@ -1,6 +1,5 @@
 using Sandbox.Engine.Multiplayer;
 using System;
-using VRage.Game.ModAPI;
 
 namespace ServerSync.Patches
 {

@@ -1,7 +1,6 @@
 using Microsoft.CSharp.RuntimeBinder;
 using NLog;
 using Sandbox.Engine.Multiplayer;
-using Sandbox.Game.Entities;
 using ServerSync.Patches;
 using System;
 using System.Collections.Generic;

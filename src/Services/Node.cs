@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using VRage.Game.ObjectBuilders.Definitions;
 
 namespace ServerSync.Services
 {
