@@ -3,6 +3,7 @@ using Sandbox.Engine.Multiplayer;
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -124,13 +125,12 @@ namespace ServerSync.Services
         public void ReceiveData(TcpClient client, PluginType pluginType)
         {
             NetworkStream stream = client.GetStream();
-            byte[] readBuffer = new byte[2056];
             try
             {
-                int readCount;
-                while ((readCount = stream.Read(readBuffer, 0, readBuffer.Length)) > 0)
+                // One message at a time off the stream: a read may hold several, and the end of the stream throws
+                while (true)
                 {
-                    Message Response = (Message)ByteArrayToObject(readBuffer);
+                    Message Response = (Message)new BinaryFormatter().Deserialize(stream);
                     this.ProcessReceivedDataForPlugin(Response);
                 }
             }
