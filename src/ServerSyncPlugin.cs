@@ -17,6 +17,10 @@ namespace ServerSync
             public bool BroadcastChatToNetwork;
         }
 
+        // For a caller: Master.PingConnections, Node.AttemptMasterConnect
+        public Master Master { get; private set; }
+        public Node Node { get; private set; }
+
         public void Init(object gameInstance)
         {
             var settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText("ServerSync.json"));
@@ -25,11 +29,11 @@ namespace ServerSync
             PatchController.ApplyPatches();
             if (settings.ServerID.ServerType == PluginType.Master)
             {
-                new Master(settings.ServerID, settings.ServerID.Password, settings.MasterPort, settings.ServerID.User);
+                Master = new Master(settings.ServerID, settings.ServerID.Password, settings.MasterPort, settings.ServerID.User);
             }
             else
             {
-                new Node(settings.ServerID, settings.MasterIP, settings.MasterPort);
+                Node = new Node(settings.ServerID, settings.MasterIP, settings.MasterPort);
             }
         }
 

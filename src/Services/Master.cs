@@ -172,7 +172,13 @@ namespace ServerSync.Services
 
         public void PingConnections()
         {
-
+            lock (_lock)
+            {
+                foreach (System.Net.Sockets.TcpClient client in list_clients.Values)
+                {
+                    WriteMessage(client, new Message() { MessageType = MessageType.Ping });
+                }
+            }
         }
 
         public void BanPlayer(ulong steamID, bool ban = true)

@@ -54,6 +54,11 @@ namespace ServerSync.Services
                 Patches.PlayerBannedPatch.OnPlayerBanned += SendBannedPlayer;
             }
 
+            return ConnectToMaster();
+        }
+
+        private Task ConnectToMaster()
+        {
             Task t = Server.ConnectAsync(this.MastersIP, this.MastersPort);
 
             try
@@ -217,7 +222,9 @@ namespace ServerSync.Services
 
         public void AttemptMasterConnect()
         {
-
+            Server = new TcpClient();
+            ServerClientForSlave = Server;
+            ConnectToMaster();
         }
 
         public void UpdateBannedPlayers(Message Response)
