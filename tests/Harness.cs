@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using ServerSync;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -101,8 +100,6 @@ namespace ServerSync.Tests
                 }
             }) { IsBackground = true }.Start();
         }
-
-        public bool Closed => inbox.IsAddingCompleted;
 
         public static Peer Connect(int port)
         {
