@@ -37,15 +37,20 @@ namespace ServerSync.Tests
         public void Chat_from_a_node_reaches_the_masters_game_and_one_peer_per_instance_but_not_its_sender()
         {
             using (var sender = Peer.Login("chat-a"))
+            using (Peer.Connect(MasterPort))
             using (var other = Peer.Login("chat-b"))
             using (var sameInstance = Peer.Login("chat-b"))
             {
-                sender.Send(new Message { MessageType = MessageType.ChatMessage, ChatMsg = new ChatMsg { SteamID = 76561198000000001, PlayerName = "Alice", Text = "hello", Instance = "chat-a" } });
-                Assert.True(Screen.Shows("[chat] Alice: hello"));
-                bool IsHello(Message m) => m.MessageType == MessageType.ChatMessage && m.ChatMsg.Text == "hello";
+                Message Chat(string text) => new Message { MessageType = MessageType.ChatMessage, ChatMsg = new ChatMsg { SteamID = 76561198000000001, PlayerName = "Alice", Text = text, Instance = "chat-a" } };
+                var hello = "hello" + new string('o', 3000);
+                sender.Send(Chat(hello));
+                Assert.True(Screen.Shows("[chat] Alice: " + hello));
+                bool IsHello(Message m) => m.MessageType == MessageType.ChatMessage && m.ChatMsg.Text == hello;
                 Assert.NotNull(other.Next(IsHello) ?? sameInstance.Next(IsHello, 0));
                 Assert.Null(sameInstance.Next(IsHello, 500) ?? other.Next(IsHello, 0));
                 Assert.Null(sender.Next(IsHello, 0));
+                sender.Send(Chat("again"));
+                Assert.True(Screen.Shows("[chat] Alice: again"));
             }
         }
 
@@ -65,12 +70,16 @@ namespace ServerSync.Tests
         [Fact]
         public void A_ban_on_a_node_bans_the_player_in_the_masters_game_and_reaches_the_other_peers()
         {
-            using (var node = Peer.Login("ban-a"))
+            using (var node = Peer.Connect(MasterPort))
             using (var other = Peer.Login("ban-b"))
             {
+                Assert.NotNull(node.Next(MessageType.AuthenticationRequest));
+                node.Send(new Message { MessageType = MessageType.PlayerBanned, PlayerObject = new Player { SteamID = 76561198000000006 } });
+                node.Send(new Message { MessageType = MessageType.AuthenticationResponse, ID = Id("ban-a"), Password = ServerSyncCore.Sha256_hash("secret") });
                 node.Send(new Message { MessageType = MessageType.PlayerBanned, PlayerObject = new Player { SteamID = 76561198000000004 } });
                 Assert.NotNull(other.Next(m => m.MessageType == MessageType.PlayerBanned && m.PlayerObject.SteamID == 76561198000000004));
                 Assert.True(Eventually(() => MyMultiplayer.Static.BannedClients.Contains(76561198000000004)));
+                Assert.DoesNotContain(76561198000000006UL, MyMultiplayer.Static.BannedClients);
             }
         }
 
@@ -91,12 +100,12 @@ namespace ServerSync.Tests
             using (var node = Peer.Login("restart-node"))
             {
                 client.Send(new Message { MessageType = MessageType.RestartRequest, ServersToRestart = new ServersToRestart() });
-                Assert.NotNull(node.Next(MessageType.RestartRequest));
+                Assert.NotNull(node.Next(MessageType.RestartRequest).ServersToRestart);
             }
         }
 
         [Fact]
-        public void New_accounts_are_added_for_an_administrator_only_and_replace_none()
+        public void New_accounts_are_added_for_an_administrator_with_its_password_only_and_replace_none()
         {
             ServerSyncCore.TryAddUserAccess(new UserAccount { Username = "admin", Password = "admin-pw" }, PermissionLevel.Administrator);
             ServerSyncCore.TryAddUserAccess(new UserAccount { Username = "torch-adder", Password = "right" }, PermissionLevel.Torch);
@@ -111,6 +120,7 @@ namespace ServerSync.Tests
             {
                 unknown.Send(Request("nobody", "x", "added-by-nobody"));
                 client.Send(Request("torch-adder", "wrong", "added-with-wrong-password"));
+                client.Send(Request("admin", "wrong", "added-by-admin-with-wrong-password"));
                 Thread.Sleep(300);
                 client.Send(Request("admin", "admin-pw", "torch-adder"));
                 Thread.Sleep(300);
@@ -118,6 +128,7 @@ namespace ServerSync.Tests
                 Assert.True(Eventually(() => ServerSyncCore.GetAccount("added-by-admin") != null));
                 Assert.Equal(PermissionLevel.Torch, ServerSyncCore.GetAccount("added-by-admin").PermissionLevel);
                 Assert.Null(ServerSyncCore.GetAccount("added-with-wrong-password"));
+                Assert.Null(ServerSyncCore.GetAccount("added-by-admin-with-wrong-password"));
                 Assert.Null(ServerSyncCore.GetAccount("added-by-nobody"));
                 Assert.Equal("right", ServerSyncCore.GetAccount("torch-adder").Password);
             }

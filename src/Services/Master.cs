@@ -68,9 +68,20 @@ namespace ServerSync.Services
             {
                 BroadcastServerDisconnected(list_clients_ids[client].Server);
             }
-            client.Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+            try
+            {
+                client.Client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+            }
             client.Close();
             LogMessage("Client " + (identified ? list_clients_ids[client].ID : id.ToString()) + " disconnected");
+            lock (_lock)
+            {
+                list_clients_ids.Remove(client);
+                PendingAuthentication.Remove(client);
+            }
         }
         public void DedicatedMessageListener(System.Net.Sockets.TcpClient client)
         {
@@ -80,20 +91,21 @@ namespace ServerSync.Services
                 try
                 {
                     System.Net.Sockets.NetworkStream stream = client.GetStream();
-                    byte[] buffer = new byte[2056];
-                    int bytesRead = stream.Read(buffer, 0, buffer.Length);
-                    if (bytesRead == 0)
+                    // One message at a time off the stream: a read may hold several or a part of one, and the end of the stream throws
+                    Message message = (Message)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
+                    lock (_lock)
                     {
-                        return;
+                        if (message.MessageType != MessageType.AuthenticationResponse && PendingAuthentication.Contains(client)) continue;
                     }
-
-                    Message message = (Message)ByteArrayToObject(buffer);
                     switch (message.MessageType)
                     {
                         case MessageType.AuthenticationResponse:
-                            if (!list_clients_ids.Keys.Contains(client))
+                            lock (_lock)
                             {
-                                list_clients_ids.Add(client, message.ID);
+                                if (!list_clients_ids.Keys.Contains(client))
+                                {
+                                    list_clients_ids.Add(client, message.ID);
+                                }
                             }
                             //We authenticate for user or if we are a server and the trusted servers dictionary has this servers id
                             if (message.ID.ServerType == PluginType.Torch && message.ID.User.Password != GetAccount(message.ID.User.Username).Password)
@@ -130,6 +142,7 @@ namespace ServerSync.Services
                                     UpdateAccount(account);
                                 }
                             }
+                            lock (_lock) PendingAuthentication.Remove(client);
                             LogMessage(list_clients_ids[client].ID + " Successfully connected and authenticated!");
                             WriteMessage(client, new Message() { MessageType = MessageType.AuthenticationApproval, ClearPasswordFlag = clear });
                             break;
@@ -147,7 +160,7 @@ namespace ServerSync.Services
                             BroadcastRestartRequests(message.ServersToRestart);
                             break;
                         case MessageType.NewUserAccountRequest:
-                            if ((message.User.Password == GetAccount(message.User.Username).Password && GetAccount(message.User.Username).PermissionLevel == PermissionLevel.Torch) || GetAccount(message.User.Username).PermissionLevel == PermissionLevel.Administrator)
+                            if (message.User.Password == GetAccount(message.User.Username).Password && (GetAccount(message.User.Username).PermissionLevel == PermissionLevel.Torch || GetAccount(message.User.Username).PermissionLevel == PermissionLevel.Administrator))
                             {
                                 TryAddUserAccess(message.AccountToAdd, message.AccountToAdd.PermissionLevel);
                             }
@@ -243,9 +256,12 @@ namespace ServerSync.Services
         {
             try
             {
-                foreach (System.Net.Sockets.TcpClient client in list_clients.Values)
+                lock (_lock)
                 {
-                    WriteMessage(client, new Message() { MessageType = MessageType.PlayerJoined, PlayerObject = new Player() { SteamID = playerJoined.SteamID, Name = playerJoined.Name, InstanceName = playerJoined.InstanceName } });
+                    foreach (System.Net.Sockets.TcpClient client in list_clients.Values)
+                    {
+                        WriteMessage(client, new Message() { MessageType = MessageType.PlayerJoined, PlayerObject = new Player() { SteamID = playerJoined.SteamID, Name = playerJoined.Name, InstanceName = playerJoined.InstanceName } });
+                    }
                 }
             }
             catch (Exception e)
@@ -257,9 +273,12 @@ namespace ServerSync.Services
         {
             try
             {
-                foreach (System.Net.Sockets.TcpClient otherClient in list_clients.Values)
+                lock (_lock)
                 {
-                    WriteMessage(otherClient, new Message() { MessageType = MessageType.PlayerBanned, PlayerObject = new Player() { SteamID = bannedPlayer.SteamID } });
+                    foreach (System.Net.Sockets.TcpClient otherClient in list_clients.Values)
+                    {
+                        WriteMessage(otherClient, new Message() { MessageType = MessageType.PlayerBanned, PlayerObject = new Player() { SteamID = bannedPlayer.SteamID } });
+                    }
                 }
             }
             catch (Exception e)
@@ -271,9 +290,12 @@ namespace ServerSync.Services
         {
             try
             {
-                foreach (System.Net.Sockets.TcpClient client in list_clients.Values)
+                lock (_lock)
                 {
-                    WriteMessage(client, new Message() { MessageType = MessageType.PlayerLeft, PlayerObject = new Player() { SteamID = playerLeft.SteamID, Name = playerLeft.Name, InstanceName = playerLeft.InstanceName } });
+                    foreach (System.Net.Sockets.TcpClient client in list_clients.Values)
+                    {
+                        WriteMessage(client, new Message() { MessageType = MessageType.PlayerLeft, PlayerObject = new Player() { SteamID = playerLeft.SteamID, Name = playerLeft.Name, InstanceName = playerLeft.InstanceName } });
+                    }
                 }
             }
             catch (Exception e)
@@ -302,6 +324,8 @@ namespace ServerSync.Services
 
                     foreach (System.Net.Sockets.TcpClient client in isDifferent)
                     {
+                        //A client that has not answered the authentication request has no id yet
+                        if (!list_clients_ids.ContainsKey(client)) continue;
                         if (keyValuePairs.Contains(list_clients_ids.Where(x => x.Key == client).FirstOrDefault().Value.ID) == false)
                         {
                             //Add the id so we weed out duplicates
@@ -319,7 +343,7 @@ namespace ServerSync.Services
             {
                 foreach (System.Net.Sockets.TcpClient client in list_clients.Values)
                 {
-                    WriteMessage(client, new Message() { MessageType = MessageType.RestartRequest });
+                    WriteMessage(client, new Message() { MessageType = MessageType.RestartRequest, ServersToRestart = serversToRestart });
                 }
             }
         }
@@ -345,7 +369,7 @@ namespace ServerSync.Services
         }
         private void Authenticate(System.Net.Sockets.TcpClient Client)
         {
-            if (!PendingAuthentication.Contains(Client)) PendingAuthentication.Add(Client);
+            lock (_lock) if (!PendingAuthentication.Contains(Client)) PendingAuthentication.Add(Client);
             WriteMessage(Client, new Message() { MessageType = MessageType.AuthenticationRequest });
         }
         static public void LogMessageSlave(string message)
