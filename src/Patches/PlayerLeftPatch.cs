@@ -38,8 +38,9 @@ namespace ServerSync.Patches
                     OnPlayerLeft?.Invoke(new PlayerLeftEventArgs(sender, playerName, "N/A"));
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogMessage(e.ToString());
             }
         }
     }

@@ -141,6 +141,7 @@ namespace ServerSync.Services
             }
             catch (Exception e) 
             {
+                client.Close();
                 MasterDisconnected?.Invoke(e.ToString());
             }
         }
