@@ -48,14 +48,6 @@ namespace ServerSync
             }
         }
 
-        public static object ByteArrayToObject(byte[] bytes)
-        {
-            using (var stream = new MemoryStream(bytes))
-            {
-                return new BinaryFormatter().Deserialize(stream);
-            }
-        }
-
         public static void WriteMessage(TcpClient client, Message message)
         {
             try
