@@ -5,7 +5,7 @@ using VRage.Plugins;
 
 namespace ServerSync
 {
-    // The start: the game's server loads this plugin, and Init reads ServerSync.json from the working folder.
+    // The game's server loads this plugin, and Init reads ServerSync.json from the working folder.
     public class ServerSyncPlugin : IPlugin
     {
         public class Settings
@@ -17,7 +17,7 @@ namespace ServerSync
             public bool BroadcastChatToNetwork;
         }
 
-        // For a caller: Master.PingConnections, Node.AttemptMasterConnect
+        // Kept so that the host can call Master.PingConnections and Node.AttemptMasterConnect
         public Master Master { get; private set; }
         public Node Node { get; private set; }
 
