@@ -133,8 +133,7 @@ namespace ServerSync.Services
                                     account.ForcePasswordEntry = DateTimeOffset.UtcNow.AddDays(7).ToUnixTimeSeconds();
                                     UpdateAccount(account);
                                 }
-                                var now = DateTimeOffset.UtcNow;
-                                if (now.ToUnixTimeSeconds() > expiration)
+                                if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() > expiration)
                                 {
                                     clear = true;
                                     var account = GetAccount(message.ID.User.Username);
@@ -319,17 +318,17 @@ namespace ServerSync.Services
             {
                 lock (_lock)
                 {
-                    List<string> keyValuePairs = new List<string>();
-                    var isDifferent = list_clients.Values.Where(client => client != sender);
+                    List<string> sentIds = new List<string>();
+                    var otherClients = list_clients.Values.Where(client => client != sender);
 
-                    foreach (System.Net.Sockets.TcpClient client in isDifferent)
+                    foreach (System.Net.Sockets.TcpClient client in otherClients)
                     {
                         //A client that has not answered the authentication request has no id yet
                         if (!list_clients_ids.ContainsKey(client)) continue;
-                        if (keyValuePairs.Contains(list_clients_ids.Where(x => x.Key == client).FirstOrDefault().Value.ID) == false)
+                        if (sentIds.Contains(list_clients_ids[client].ID) == false)
                         {
                             //Add the id so we weed out duplicates
-                            keyValuePairs.Add(list_clients_ids.Where(x => x.Key == client).FirstOrDefault().Value.ID);
+                            sentIds.Add(list_clients_ids[client].ID);
                             WriteMessage(client, MessageObject);
                         }
                         
