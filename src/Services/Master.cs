@@ -1,5 +1,3 @@
-using Microsoft.CSharp.RuntimeBinder;
-using NLog;
 using Sandbox.Engine.Multiplayer;
 using ServerSync.Patches;
 using System;

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using Sandbox.Engine.Multiplayer;
 using System;
 using System.Net;
