@@ -131,7 +131,8 @@ namespace ServerSync.Services
                                     account.ForcePasswordEntry = DateTimeOffset.UtcNow.AddDays(7).ToUnixTimeSeconds();
                                     UpdateAccount(account);
                                 }
-                                if (DateTimeOffset.UtcNow.ToUnixTimeSeconds() > expiration)
+                                var now = DateTimeOffset.UtcNow;
+                                if (now.ToUnixTimeSeconds() > expiration)
                                 {
                                     clear = true;
                                     var account = GetAccount(message.ID.User.Username);
